@@ -25,7 +25,7 @@ namespace elveTix
 
     public enum IOAlarmType_en
     {
-        NotUsed = 0,
+        Disable = 0,
         CloseAlarm,
         OpenAlarm
     }
@@ -76,7 +76,7 @@ namespace elveTix
     // 总线结构体
     public enum BusType_en
     {
-        Uart = 0,
+        Rtu = 0,
         Eth,
     }
 
