@@ -655,7 +655,7 @@ namespace elveTix
                     bus.ip = devRow["ip"].ToString();
                     bus.port = int.Parse(devRow["port"].ToString());
                     bus.transId = 0;
-                    bus.respBuf = new ushort[20];
+                    bus.respBuf = new ushort[64];
                     bus.wrDevAddr = 255;
                     bus.wrVar = null;
                     mBusMap.Add(key, bus);
@@ -1066,7 +1066,7 @@ namespace elveTix
                     regNum = 2;
                     break;
                 case VarType_en.STRING:
-                    regNum = 128;
+                    regNum = 64;
                     break;
             }
             return regNum;

@@ -1,11 +1,13 @@
 using System;
 using System.Data;
+using System.Runtime.CompilerServices;
 using MySql.Data.MySqlClient;
 
 namespace elveTix
 {
     class mySql
     {
+        // The bus threads and the main thread share this connection: the methods that use it are Synchronized.
         private MySqlConnection m_myConn;   //连接
         private static string m_connectStr = "Server=localhost;Database=yun;Uid=root;Pwd=<password>;";
 
@@ -47,6 +49,7 @@ namespace elveTix
         /// <summary>
         /// 从MySQL读取设备信息
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool mySqlReadDevice(out DataTable devTable)
         {
             devTable = new DataTable();
@@ -73,6 +76,7 @@ namespace elveTix
         /// <summary>
         /// 从MySQL读取设备变量信息
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool mySqlReadVariable(string deviceId, out DataTable varTable)
         {
             varTable = new DataTable();
@@ -100,6 +104,7 @@ namespace elveTix
         /// <summary>
         /// 将设备的变量结果写入数据库
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool mySqlWriteValue(string tableName, string varId, string value, bool isAlarm)
         {
             if (!m_isConnected)
@@ -134,6 +139,7 @@ namespace elveTix
         /// <summary>
         /// 查询是否有service要重启
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool mySqlIsConfigUpdate()
         {
             Boolean reStart = false;
@@ -164,6 +170,7 @@ namespace elveTix
         /// <summary>
         /// 查询是否有手工写数据
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool mySqlGetWriteInfo(out DataTable infoTable)
         {
             Boolean isWrite = false;
