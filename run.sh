@@ -6,9 +6,9 @@ cd "$(dirname "$0")"
 root=$PWD run=$PWD/.run bin=$PWD/src/bin/Debug/net48
 mkdir -p "$run"
 
-command -v mono mcs xvfb-run socat mariadbd gcc >/dev/null && /usr/bin/python3 -c 'import pymodbus, serial_asyncio' 2>/dev/null || {
+command -v mono mcs xvfb-run openbox socat mariadbd gcc >/dev/null && /usr/bin/python3 -c 'import pymodbus, serial_asyncio' 2>/dev/null || {
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb mariadb-server python3-pymodbus python3-serial-asyncio socat gcc >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb openbox mariadb-server python3-pymodbus python3-serial-asyncio socat gcc >/dev/null
 }
 
 dotnet build src/WebX.csproj -v q -nologo
@@ -29,7 +29,8 @@ fi
 $sql < src/yun.sql
 
 if [ "$1" = test ]; then
-  xvfb-run -a dotnet test tests/WebX.Tests.csproj -nologo
+  # a desktop with a window manager (the window's minimized state is the window manager's), and a registry of the tests' own
+  MONO_REGISTRY_PATH=$run/registry xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & sleep 1; dotnet test tests/WebX.Tests.csproj -nologo'
   exit
 fi
 
