@@ -3,7 +3,7 @@
 # ./run.sh start: starts WebX with MariaDB and the stand-ins of stubs/ (README).
 set -e
 cd "$(dirname "$0")"
-root=$PWD run=$PWD/.run bin=$PWD/src/bin/Debug/net48
+run=$PWD/.run bin=$PWD/src/bin/Debug/net48
 mkdir -p "$run"
 
 command -v mono mcs xvfb-run openbox socat mariadbd gcc >/dev/null && /usr/bin/python3 -c 'import pymodbus, serial_asyncio' 2>/dev/null || {
