@@ -267,7 +267,7 @@ namespace ModbusLib.Protocols
             bool registers = cmd.FunctionCode >= 3;
             if (count != pdu.Length - 2 || count != (registers ? cmd.Count * 2 : (cmd.Count + 7) / 8))
                 return CommResponse.BadFrame;
-            cmd.Data = new ushort[registers ? count / 2 : (count + 1) / 2];
+            cmd.Data = new ushort[(count + 1) / 2];
             for (int i = 0; i < count; i++)
                 cmd.Data[i / 2] |= (ushort)(pdu[2 + i] << (i % 2 == 0 ? 8 : 0));
             return CommResponse.Ack;
