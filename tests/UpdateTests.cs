@@ -11,13 +11,14 @@ namespace WebX.Tests
         // Serves config.ini and the stand-in upgrader under the program's update URLs; returns the server's port.
         int StartServer(string configIni)
         {
-            string site = NewFolder(), port = FreePort().ToString();
+            string site = NewFolder();
+            int port = FreePort();
             Directory.CreateDirectory(Path.Combine(site, "pcTools", "WebX"));
             Directory.CreateDirectory(Path.Combine(site, "pcTools", "upgrade"));
             File.WriteAllText(Path.Combine(site, "pcTools", "WebX", "config.ini"), configIni);
             File.Copy(Path.Combine(Root, ".run", "upgrade.exe"), Path.Combine(site, "pcTools", "upgrade", "upgrade.exe"));
             Start("/usr/bin/python3", "stubs/update_server.py " + port + " " + site);
-            return int.Parse(port);
+            return port;
         }
 
         [Fact]
