@@ -104,6 +104,7 @@ namespace elveTix
         public string ip;                   // ip地址
         public int port;                    // 网口端口号
         public ushort[] respBuf;
+        public ushort[] wrBuf;              // 写数据暂存，读数据只写respBuf
         public int transId;                 // 事务元Id
         public int lastConnectedTime;       // 最后一次尝试连接时间
         

@@ -656,6 +656,7 @@ namespace elveTix
                     bus.port = int.Parse(devRow["port"].ToString());
                     bus.transId = 0;
                     bus.respBuf = new ushort[64];
+                    bus.wrBuf = new ushort[64];
                     bus.wrDevAddr = 255;
                     bus.wrVar = null;
                     mBusMap.Add(key, bus);
@@ -733,7 +734,7 @@ namespace elveTix
                     info.wrVar.varType = (VarType_en)(byte.Parse(row["var_type"].ToString()));
                     info.wrVar.funcCode = Modbus_GetFuncCode(regAddr, false);
                     info.wrVar.addrOffset = Modbus_GetAddrOffset(regAddr);
-                    info.wrVar.regNum = Modbus_FillValue(info.wrVar.varType, valueStr, ref info.respBuf);
+                    info.wrVar.regNum = Modbus_FillValue(info.wrVar.varType, valueStr, ref info.wrBuf);
                     if (info.wrVar.regNum <= 0)
                         break;
                     info.wrDevAddr = info.devMap[devId].devAddr;                    
@@ -875,9 +876,9 @@ namespace elveTix
                 };
                 for (int i = 0; i < var.regNum; ++i)
                 {
-                    if (i > bus.respBuf.Length)
+                    if (i > bus.wrBuf.Length)
                         break;
-                    cmd.Data[i] = bus.respBuf[i];
+                    cmd.Data[i] = bus.wrBuf[i];
                 }
 
                 bus.portClient.Latency = mTimeOut;
