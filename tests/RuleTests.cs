@@ -65,6 +65,7 @@ namespace WebX.Tests
             Assert.True(rules.Modbus_CalcAlarm(Limits(VarType_en.FLOAT, 1, "1.5", 0, "0", "0.25"), "1.8"));
             Assert.True(rules.Modbus_CalcAlarm(Limits(VarType_en.USHORT, 0, "0", 1, "500", "0"), "499"));
             Assert.False(rules.Modbus_CalcAlarm(Limits(VarType_en.LONG, 1, "70000", 0, "0", "0"), "70000"));
+            Assert.True(rules.Modbus_CalcAlarm(Limits(VarType_en.LONG, 0, "0", 1, "-10", "0"), "-70000"));
             // IO alarm on close (0) or on open (1)
             var close = Limits(VarType_en.BIT, 0, "0", 0, "0", io: IOAlarmType_en.CloseAlarm);
             Assert.True(rules.Modbus_CalcAlarm(close, "0"));

@@ -1299,22 +1299,22 @@ namespace elveTix
                     }
                     break;
                 case VarType_en.LONG:
-                    uint ltgt = uint.Parse(value);
-                    uint ltgtDeadBand = uint.Parse(var.alarmDeadValue);
+                    int ltgt = int.Parse(value);
+                    int ltgtDeadBand = int.Parse(var.alarmDeadValue);
                     if (ret == false)
                     {
-                        if ((var.hiAlarmEn == 1) && (ltgt > uint.Parse(var.hiAlarmValue) + ltgtDeadBand))
+                        if ((var.hiAlarmEn == 1) && (ltgt > int.Parse(var.hiAlarmValue) + ltgtDeadBand))
                         {
                             ret = true;
                         }
-                        else if ((var.loAlarmEn == 1) && (ltgt < uint.Parse(var.loAlarmValue) - ltgtDeadBand))
+                        else if ((var.loAlarmEn == 1) && (ltgt < int.Parse(var.loAlarmValue) - ltgtDeadBand))
                         {
                             ret = true;
                         }
                     }
                     else
                     {
-                        if ((ltgt < uint.Parse(var.hiAlarmValue) - ltgtDeadBand) && (ltgt > uint.Parse(var.loAlarmValue) + ltgtDeadBand))
+                        if ((ltgt < int.Parse(var.hiAlarmValue) - ltgtDeadBand) && (ltgt > int.Parse(var.loAlarmValue) + ltgtDeadBand))
                         {
                             ret = false;
                         }
