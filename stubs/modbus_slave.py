@@ -19,6 +19,7 @@ slaves = {int(unit): ModbusSlaveContext(zero_mode=True, **{kind: block(data.get(
           for unit, data in values.items()}
 context = ModbusServerContext(slaves=slaves, single=False)
 if mode == "tcp":
-    StartTcpServer(context=context, address=("127.0.0.1", int(where)))
+    # a device that restarts takes its port again at once
+    StartTcpServer(context=context, address=("127.0.0.1", int(where)), allow_reuse_address=True)
 else:
     StartSerialServer(context=context, framer=ModbusRtuFramer, port=where, baudrate=115200)

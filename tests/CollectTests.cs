@@ -18,7 +18,7 @@ namespace WebX.Tests
             AddVariable("pressure", "tcp", VarType_en.FLOAT, "40004");
             AddVariable("name", "tcp", VarType_en.STRING, "40006");
             // 12.5f and "hello" as Modbus_FillValue lays them into registers
-            Slave("tcp", port.ToString(), "{'7': {'co': [0, 1], 'hr': [250, 1, 4464, 0, 18497, 26725, 27756, 28416]}}");
+            var device = Slave("tcp", port.ToString(), "{'7': {'co': [0, 1], 'hr': [250, 1, 4464, 0, 18497, 26725, 27756, 28416]}}");
             StartWebX(NewFolder());
 
             Assert.True(WaitFor(() => Sql("SELECT COUNT(*) FROM mem_string").ToString() == "1", 30));
@@ -30,6 +30,12 @@ namespace WebX.Tests
             Assert.Equal("12.5", Sql("SELECT value FROM mem_float WHERE variable_id='pressure'").ToString());
             Assert.Equal("hello", Sql("SELECT value FROM mem_string WHERE variable_id='name'"));
             Assert.NotEqual("0", Sql("SELECT MIN(time) FROM (SELECT time FROM mem_bit UNION ALL SELECT time FROM mem_string) t").ToString());
+
+            // the device drops the connection and comes back: the bus connects again (within a minute)
+            device.Kill();
+            device.WaitForExit();
+            Slave("tcp", port.ToString(), "{'7': {'hr': [260]}}");
+            Assert.True(WaitFor(() => Sql("SELECT value FROM mem_short WHERE variable_id='temperature'").ToString() == "26", 90));
         }
 
         [Fact]

@@ -989,6 +989,10 @@ namespace elveTix
                     }
                 }
             }
+            else if (bus.busState == BusState_en.Connected && Math.Abs(Environment.TickCount - bus.lastConnectedTime) >= 60000)
+            {
+                Data_TcpDisconnect(bus);
+            }
         }
 
         public void Data_TransThread(object param)
