@@ -144,7 +144,7 @@ namespace elveTix
         }
 
         /// <summary>
-        /// Returns another process with the same process name, or null when this is the only copy.
+        /// Returns another process with the same process name and file, or null when this is the only copy.
         /// </summary>
         private static Process RunningInstance()
         {
@@ -157,7 +157,7 @@ namespace elveTix
                 // The list includes the current process, which must not count as a running copy.
                 if (process.Id != current.Id)
                 {
-                    if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == current.MainModule.FileName)
+                    if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") == process.MainModule.FileName)
                     {
                         return process;
                     }
