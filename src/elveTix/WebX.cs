@@ -441,9 +441,8 @@ namespace elveTix
                 }
                 int uVed = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName);
                 int uVer_ = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName_);
-                if (uVed < uVer_)
+                if (uVed < uVer_ && mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName))
                 {
-                    mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName);
                     writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, uVer_, mRunDir + mIniName);
                     writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
                 }
@@ -819,6 +818,8 @@ namespace elveTix
             }
             catch (Exception)
             {
+                if (bus.socket != null)
+                    bus.socket.Close();
                 appendLog(string.Format("TCP connect failed: ip:{0}", bus.ip));
                 return false;
             }

@@ -37,6 +37,8 @@ namespace elveTix
             try
             {
                 m_myConn = new MySqlConnection(m_connectStr);
+                m_myConn.Open();
+                m_myConn.Close();
                 m_isConnected = true;
             }
             catch (Exception)

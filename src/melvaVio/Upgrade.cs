@@ -23,9 +23,9 @@ namespace melvaVio
             String local_xmlfile = mRunDir + saveFileName;
             //下载文件
             System.Net.HttpWebRequest xmlReq;
-            System.Net.HttpWebResponse xmlResp;
+            System.Net.HttpWebResponse xmlResp = null;
             System.IO.Stream xmlStream;
-            System.IO.Stream xmlFile;
+            System.IO.Stream xmlFile = null;
             try
             {
                 xmlReq = (HttpWebRequest)WebRequest.Create(dxml_url);
@@ -47,6 +47,10 @@ namespace melvaVio
             }
             catch
             {
+                if (xmlFile != null)
+                    xmlFile.Close();
+                if (xmlResp != null)
+                    xmlResp.Close();
                 return false;
             }
         }
