@@ -439,9 +439,9 @@ namespace elveTix
                 {
                     File.Copy(mRunDir + mIniName_, mRunDir  + mIniName, true);
                 }
-                int uVed = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName);
+                int uVer = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName);
                 int uVer_ = readIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, mRunDir + mIniName_);
-                if (uVed < uVer_ && mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName))
+                if (uVer < uVer_ && mUpgrade.downloadFile(mUpgradeExeUrl, mUpgradeName, mUpgradeName))
                 {
                     writeIntValue(INI_VER_SECTION, UPGRADE_VERCODE_KEY, uVer_, mRunDir + mIniName);
                     writeStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, readStringValue(INI_VER_SECTION, UPGRADE_VERNAME_KEY, mRunDir + mIniName_), mRunDir + mIniName);
