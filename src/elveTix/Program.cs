@@ -189,7 +189,7 @@ namespace elveTix
                 }
                 // The running copy must watch for this same message number on its thread to come
                 // to the front; the message carries no data, so both arguments are zero.
-                PostThreadMessage(threadId, 45232u, System.IntPtr.Zero, System.IntPtr.Zero);               
+                PostThreadMessage(threadId, 0xB0B0u, System.IntPtr.Zero, System.IntPtr.Zero);               
             }
         }
     }
