@@ -870,8 +870,8 @@ namespace elveTix
             {
                 ModbusCommand cmd = new ModbusCommand(var.funcCode)
                 {
-                    Offset = (int)var.addrOffset,
-                    Count = (int)var.regNum,
+                    Offset = var.addrOffset,
+                    Count = var.regNum,
                     TransId = bus.transId++,
                     Data = new ushort[var.regNum]
                 };
@@ -910,8 +910,8 @@ namespace elveTix
                 
                 ModbusCommand cmd = new ModbusCommand(var.funcCode)
                 {
-                    Offset = (int)var.addrOffset,
-                    Count = (int)var.regNum,
+                    Offset = var.addrOffset,
+                    Count = var.regNum,
                     TransId = bus.transId++,
                 };
 
@@ -1049,7 +1049,7 @@ namespace elveTix
         public ushort Modbus_GetAddrOffset(int regAddr)
         {
             ushort addrOffset = (ushort)(regAddr & 0xFFFF);
-            string num = (Convert.ToString(addrOffset, 16)).PadLeft(8, '0'); ;
+            string num = Convert.ToString(addrOffset, 16).PadLeft(8, '0');
 
             addrOffset = ushort.Parse(num);
             addrOffset--;
