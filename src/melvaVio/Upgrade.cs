@@ -19,38 +19,38 @@ namespace melvaVio
         public bool downloadFile(string url, string downloadFileName, string saveFileName)
         {
             Byte[] buffer = new byte[1024];
-            String dxml_url = url + downloadFileName;
-            String local_xmlfile = mRunDir + saveFileName;
+            String downloadUrl = url + downloadFileName;
+            String localFile = mRunDir + saveFileName;
             //下载文件
-            System.Net.HttpWebRequest xmlReq;
-            System.Net.HttpWebResponse xmlResp = null;
-            System.IO.Stream xmlStream;
-            System.IO.Stream xmlFile = null;
+            System.Net.HttpWebRequest request;
+            System.Net.HttpWebResponse response = null;
+            System.IO.Stream responseStream;
+            System.IO.Stream fileStream = null;
             try
             {
-                xmlReq = (HttpWebRequest)WebRequest.Create(dxml_url);
-                xmlResp = (HttpWebResponse)xmlReq.GetResponse();
-                xmlStream = xmlResp.GetResponseStream();
-                xmlFile = new System.IO.FileStream(local_xmlfile, System.IO.FileMode.Create);
+                request = (HttpWebRequest)WebRequest.Create(downloadUrl);
+                response = (HttpWebResponse)request.GetResponse();
+                responseStream = response.GetResponseStream();
+                fileStream = new System.IO.FileStream(localFile, System.IO.FileMode.Create);
 
-                int bytesRead = xmlStream.Read(buffer, 0, buffer.Length);
+                int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                 while (bytesRead > 0)
                 {
                     Application.DoEvents();
-                    xmlFile.Write(buffer, 0, bytesRead);
-                    bytesRead = xmlStream.Read(buffer, 0, buffer.Length);
+                    fileStream.Write(buffer, 0, bytesRead);
+                    bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                 }
 
-                xmlFile.Close();
-                xmlStream.Close();
+                fileStream.Close();
+                responseStream.Close();
                 return true;
             }
             catch
             {
-                if (xmlFile != null)
-                    xmlFile.Close();
-                if (xmlResp != null)
-                    xmlResp.Close();
+                if (fileStream != null)
+                    fileStream.Close();
+                if (response != null)
+                    response.Close();
                 return false;
             }
         }
